@@ -1,0 +1,14 @@
+using System;
+
+namespace SIMS8Sample
+{
+    /// <summary>
+    /// Reference to whoever recorded a mark; deserialized from replies, never set by the shown
+    /// code.
+    /// </summary>
+    public class AttendanceRecorder
+    {
+        public Guid ExternalID;
+        public string Type;
+    }
+}
