@@ -45,9 +45,9 @@ namespace AttendanceTest
             // Get Primary Class School Group
             // -------------------------------------------------------------------------------
 
-            AnnounceCallStart("Get LearnerGroups", "https://seli00apm01.azure-api.net/ssli01/Learner/V3/LearnerGroups");
+            AnnounceCallStart("Get LearnerGroups", CallInfo.v3APIs + "Learner/V3/LearnerGroups");
 
-            Call call = new Call("https://seli00apm01.azure-api.net/ssli01/Learner/V3/LearnerGroups");
+            Call call = new Call(CallInfo.v3APIs + "Learner/V3/LearnerGroups");
             string response = call.Execute(callInfo.bearerToken.Token, httpClient, callInfo.arq.OCP_APIM_Key);
             Guid PCELMExternalID = Guid.Empty;
             // If the call fails, PCELMExternalID stays empty and the later learner request runs
@@ -75,7 +75,7 @@ namespace AttendanceTest
             }
             // -------------------------------------------------------------------------------
 
-            string lmUri = @"https://seli00apm01.azure-api.net/ssli01/LearnerMedicals";
+            string lmUri = CallInfo.v3APIs + @"LearnerMedicals";
             // Only checked for errors; the reply is neither parsed nor saved.
             AnnounceCallStart("Get Learners Medicals", lmUri);
 
@@ -86,7 +86,7 @@ namespace AttendanceTest
             {
             }
 
-            string path = "https://seli00apm01.azure-api.net/ssli01/Learner/V3/LearnerGroups(ExternalID=" + PCELMExternalID.ToString() + ",GroupType=SIMS.GroupTypeEnum'PrimaryClass')/LearnerIdentifiers";
+            string path = CallInfo.v3APIs + "Learner/V3/LearnerGroups(ExternalID=" + PCELMExternalID.ToString() + ",GroupType=SIMS.GroupTypeEnum'PrimaryClass')/LearnerIdentifiers";
             AnnounceCallStart("Get Learners in " + ELM, path);
 
 
@@ -125,10 +125,10 @@ namespace AttendanceTest
 
             Attendance_Code Absent = null;
 
-            AnnounceCallStart("Get the Statutory Attendance Sessions", @"https://seli00apm01.azure-api.net/ssli01//Attendance/V3/StatutoryAttendanceSessions");
+            AnnounceCallStart("Get the Statutory Attendance Sessions", CallInfo.v3APIs + @"/Attendance/V3/StatutoryAttendanceSessions");
 
             // The filter is sent unencoded, relying on the client to escape the spaces.
-            call = new Call("https://seli00apm01.azure-api.net/ssli01//Attendance/V3/StatutoryAttendanceSessions?$filter=StartDateTime ge " + Start + " and StartDateTime le " + End);
+            call = new Call(CallInfo.v3APIs + "/Attendance/V3/StatutoryAttendanceSessions?$filter=StartDateTime ge " + Start + " and StartDateTime le " + End);
             response = call.Execute(callInfo.bearerToken.Token, httpClient, callInfo.arq.OCP_APIM_Key);
 
             if (ErrorCheck.test(response))
@@ -151,9 +151,9 @@ namespace AttendanceTest
             // Get the Statutory Attendance Sessions
             // Get the Absence and Attended Codes
             // -------------------------------------------------------------------------------
-            AnnounceCallStart("Get the Statutory Attendance Codes", @"https://seli00apm01.azure-api.net/ssli01//Attendance/V3/AttendanceLookups");
+            AnnounceCallStart("Get the Statutory Attendance Codes", CallInfo.v3APIs + @"/Attendance/V3/AttendanceLookups");
 
-            call = new Call("https://seli00apm01.azure-api.net/ssli01//Attendance/V3/AttendanceLookups");
+            call = new Call(CallInfo.v3APIs + "/Attendance/V3/AttendanceLookups");
             response = call.Execute(callInfo.bearerToken.Token, httpClient, callInfo.arq.OCP_APIM_Key);
 
             if (ErrorCheck.test(response))
@@ -190,11 +190,11 @@ namespace AttendanceTest
             // -------------------------------------------------------------------------------
 
             // Get the marks to check the function is still capturing the right bits
-            AnnounceCallStart("Get the Statutory Attendance Session Marks", @"https://seli00apm01.azure-api.net/ssli01/Attendance/v3/AttendanceRecords?$filter=AttendableEventStart gt " + Start + " and AttendableEventStart lt " + End);
+            AnnounceCallStart("Get the Statutory Attendance Session Marks", CallInfo.v3APIs + @"Attendance/v3/AttendanceRecords?$filter=AttendableEventStart gt " + Start + " and AttendableEventStart lt " + End);
 
             // Uses strict gt and lt, unlike the inclusive session filter, so marks exactly at the
             // bounds are excluded.
-            call = new Call("https://seli00apm01.azure-api.net/ssli01/Attendance/v3/AttendanceRecords?$filter=AttendableEventStart gt " + Start + " and AttendableEventStart lt " + End);
+            call = new Call(CallInfo.v3APIs + "Attendance/v3/AttendanceRecords?$filter=AttendableEventStart gt " + Start + " and AttendableEventStart lt " + End);
             response = call.Execute(callInfo.bearerToken.Token, httpClient, callInfo.arq.OCP_APIM_Key);
 
             if (ErrorCheck.test(response))
@@ -222,9 +222,9 @@ namespace AttendanceTest
                 // the mark.
                 string SaveStatus = i.AttendanceCode.ExternalID.ToString();
                 // ------------------------------------------take 1--------------------------------------------------
-                AnnounceCallStart("Post Attendance Record: Present is "+i, @"https://seli00apm01.azure-api.net/ssli01//Attendance/v3/AttendanceRecords"); 
+                AnnounceCallStart("Post Attendance Record: Present is "+i.Present, CallInfo.v3APIs + @"/Attendance/v3/AttendanceRecords"); 
                 string body = i.SingleSaveFormat();
-                Call post = new Call(@"https://seli00apm01.azure-api.net/ssli01//Attendance/V3/AttendanceRecords");
+                Call post = new Call(CallInfo.v3APIs + @"/Attendance/V3/AttendanceRecords");
                 response = post.Post(callInfo.bearerToken.Token, httpClient, callInfo.arq.OCP_APIM_Key, body);
                 // A null created means the reply had no body, so the read-back is skipped with
                 // nothing logged.
@@ -232,10 +232,10 @@ namespace AttendanceTest
 
                 if (created != null)
                 {
-                    string getCallForCreated = @"https://seli00apm01.azure-api.net/ssli01/Attendance/v3/AttendanceRecords(" + created.ExternalID.ToString() + ")";
+                    string getCallForCreated = CallInfo.v3APIs + @"Attendance/v3/AttendanceRecords(" + created.ExternalID.ToString() + ")";
                     string formedExternalID = created.ExternalID.ToString();
                     // check it was created correctly
-                    AnnounceCallStart("Get Attendance Record: Present is " + i, getCallForCreated);
+                    AnnounceCallStart("Get Attendance Record: Present is " + i.Present, getCallForCreated);
 
                     Call check = new Call(getCallForCreated);
                     response = check.Execute(callInfo.bearerToken.Token, httpClient, callInfo.arq.OCP_APIM_Key);
@@ -311,7 +311,7 @@ namespace AttendanceTest
 
         public class CallInfo
         {
-            public const string v3APIs = "https://seli00apm01.azure-api.net/ssli01/";
+            public static string v3APIs = Environment.GetEnvironmentVariable("ATTENDANCE_V3APIS") ?? "https://seli00apm01.azure-api.net/ssli01/";
 
             public void SetCredentialsPostV2Upgrade()
             {
@@ -322,7 +322,7 @@ namespace AttendanceTest
 
                 bearerToken = null;
                 arq.Scopes = "partnerserverapplication partner";
-                arq.STS = "https://sts.sims.co.uk/connect/token";
+                arq.STS = Environment.GetEnvironmentVariable("ATTENDANCE_STS") ?? "https://sts.sims.co.uk/connect/token";
 
                 arq.OCP_APIM_Key = "<OCP_APIM_KEY>";
 
