@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -32,7 +33,7 @@ namespace AttendanceTest.Tests
             run = happy.Run;
         }
 
-        static string[] Ids(JToken items)
+        static string[] Ids(IEnumerable<JToken> items)
         {
             return items.Select(i => (string)i["ExternalID"]).ToArray();
         }
@@ -45,7 +46,8 @@ namespace AttendanceTest.Tests
         [Fact]
         public void FindsTheElmClassAndReadsItsLearners()
         {
-            JToken[] learners = data["Learners"].Where(l => (string)l["CurrentPrimaryClass"]["ExternalID"] == ElmId(data)).ToArray();
+            string elm = ElmId(data);
+            JToken[] learners = data["Learners"].Where(l => (string)l["CurrentPrimaryClass"]["ExternalID"] == elm).ToArray();
 
             string log = run.Log();
 
@@ -59,10 +61,12 @@ namespace AttendanceTest.Tests
             JToken[] sessions = data["StatutoryAttendanceSessions"].Where(s => (DateTime)s["StartDateTime"] >= Start && (DateTime)s["StartDateTime"] <= End).ToArray();
             JToken[] marks = data["AttendanceRecords"].Where(r => (DateTime)r["AttendableEventStart"] > Start && (DateTime)r["AttendableEventStart"] < End).ToArray();
 
-            Assert.Equal(Ids(new JArray(sessions)), Ids(run.Saved("AttendanceSessionsV3.json")));
+            string[] savedMarks = Ids(run.Saved("AttendanceRecordsV3.json"));
+
+            Assert.Equal(Ids(sessions), Ids(run.Saved("AttendanceSessionsV3.json")));
             Assert.True(JToken.DeepEquals(data["AttendanceLookups"], run.Saved("AttendanceCodesV3.json")));
-            Assert.Equal(Ids(new JArray(marks)), Ids(run.Saved("AttendanceRecordsV3.json")));
-            Assert.DoesNotContain((string)data["AttendanceRecords"].First(r => (DateTime)r["AttendableEventStart"] == Start)["ExternalID"], Ids(run.Saved("AttendanceRecordsV3.json")));
+            Assert.Equal(Ids(marks), savedMarks);
+            Assert.DoesNotContain((string)data["AttendanceRecords"].First(r => (DateTime)r["AttendableEventStart"] == Start)["ExternalID"], savedMarks);
         }
 
         [Fact]
@@ -92,7 +96,8 @@ namespace AttendanceTest.Tests
         public void StopsWhenThereIsNoElmClass()
         {
             JObject noElm = ProgramRun.Data();
-            noElm["LearnerGroups"].First(g => (string)g["ExternalID"] == ElmId(noElm)).Remove();
+            string elm = ElmId(noElm);
+            noElm["LearnerGroups"].First(g => (string)g["ExternalID"] == elm).Remove();
 
             ProgramRun failed = new ProgramRun(noElm);
 
@@ -104,7 +109,8 @@ namespace AttendanceTest.Tests
         public void StopsWhenTheElmClassHasNoLearners()
         {
             JObject empty = ProgramRun.Data();
-            foreach (JToken learner in empty["Learners"].Where(l => (string)l["CurrentPrimaryClass"]["ExternalID"] == ElmId(empty)).ToList())
+            string elm = ElmId(empty);
+            foreach (JToken learner in empty["Learners"].Where(l => (string)l["CurrentPrimaryClass"]["ExternalID"] == elm).ToList())
             {
                 learner.Remove();
             }
