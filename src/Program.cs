@@ -139,7 +139,7 @@ namespace AttendanceTest
                 Dump.File(response, Path.Combine(CallInfo.Folder, "AttendanceSessionsV3.json"), "Save attendance Sessions V3");
 
                 // Takes the first session returned; if none come back or the call fails, ZMorning
-                // stays null and building the records below throws.
+                // stays null and the run stops before the marks are built.
                 foreach (AttendanceStatutorySessions ca in cqrs.Value)
                 {
                     ZMorning = ca;
@@ -205,6 +205,7 @@ namespace AttendanceTest
                 Dump.File(response, Path.Combine(CallInfo.Folder, "AttendanceRecordsV3.json"), "Save attendance records");
             }
 
+            if (ZMorning == null) { Log.WriteShort(" Session: None returned"); throw new Exception("No sessions returned - not worth continuing"); }
             // Neither the ID, RecordedBy, RecordedOn nor the start text reaches the posted body;
             // only flags, event, learner, code and qualifier are sent.
             AttendanceRecord Z = new AttendanceRecord(Guid.Empty, true, false, null, null, "Test", ZMorning.StartDateTime.ToString(), ELMLearner, ZMorning, Present);

@@ -36,6 +36,19 @@ namespace AttendanceTest.Tests
             Assert.Equal("Testing", (string)body["Qualifier"]["Comment"]);
         }
 
+        [Fact]
+        public void BatchFormatWritesTheMarkAsJson()
+        {
+            AttendanceRecord record = NewRecord();
+
+            JObject body = JObject.Parse(record.BatchFormat());
+
+            Assert.False((bool)body["Present"]);
+            Assert.True((bool)body["Absent"]);
+            Assert.Equal(record.Event.ExternalID.ToString(), (string)body["AttendableEvent"]);
+            Assert.Equal(record.AttendanceCode.ExternalID.ToString(), (string)body["SchoolAttendanceCode"]);
+        }
+
         [Theory]
         [InlineData(null, false)]
         [InlineData(0, false)]
