@@ -18,7 +18,7 @@ namespace AttendanceTest
         /// Neither static value is read by the shown code.
         /// </summary>
         public static Guid PresentGuid = Guid.Empty;
-        public static Guid AbsentGui = Guid.NewGuid();
+        public static Guid AbsentGuid = Guid.NewGuid();
 
         [JsonProperty]
         public bool? Present;
