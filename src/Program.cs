@@ -234,7 +234,6 @@ namespace AttendanceTest
                 if (created != null)
                 {
                     string getCallForCreated = CallInfo.v3APIs + @"Attendance/v3/AttendanceRecords(" + created.ExternalID.ToString() + ")";
-                    string formedExternalID = created.ExternalID.ToString();
                     // check it was created correctly
                     AnnounceCallStart("Get Attendance Record: Present is " + i.Present, getCallForCreated);
 
