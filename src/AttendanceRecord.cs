@@ -15,7 +15,7 @@ namespace AttendanceTest
         [JsonProperty]
         public Guid ExternalID; 
         /// <summary>
-        /// Neither static value is read by the shown code.
+        /// Neither static value is read by this program.
         /// </summary>
         public static Guid PresentGuid = Guid.Empty;
         public static Guid AbsentGuid = Guid.NewGuid();
@@ -151,7 +151,7 @@ namespace AttendanceTest
         }
 
         /// <summary>
-        /// Not called by the shown code.
+        /// Not called by this program.
         /// </summary>
         public string BatchFormat()
         {

@@ -296,7 +296,7 @@ namespace AttendanceTest
         }
 
         /// <summary>
-        /// Not called by the shown code.
+        /// Not called by this program.
         /// </summary>
         public static void WaitOne()
         {

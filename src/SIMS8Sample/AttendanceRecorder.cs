@@ -3,8 +3,8 @@ using System;
 namespace SIMS8Sample
 {
     /// <summary>
-    /// Reference to whoever recorded a mark; deserialized from replies, never set by the shown
-    /// code.
+    /// Reference to whoever recorded a mark; deserialized from replies, never set by this
+    /// program.
     /// </summary>
     public class AttendanceRecorder
     {
